@@ -89,7 +89,7 @@ namespace BaustatikUpdater
             }
             catch (Exception ex)
             {
-                ExceptionLogger.Log(ex);
+                TextLogger.LogMessage(ex);
             }
 
             return Guid.Empty;
