@@ -20,7 +20,7 @@ namespace BaustatikUpdater
             }
         };
 
-        public const string Host = "https://services.example";
+        public static readonly string Host = Environment.GetEnvironmentVariable("UPDATER_HOST") ?? "https://services.example";
 
         private const string UserName = @"user";
         private const string Password = @"<PASSWORD_PLACEHOLDER>";
