@@ -2,5 +2,4 @@
 // mutex that the updater waits for until Enter is pressed or standard input ends. Its built dll,
 // with FileVersion 1.6.0.0 (or -p:FileVersion=1.N.0.0), serves as the version file baustatik.exe.
 using var instance = new Mutex(true, "Global\\DIE.Baustatik.Instance");
-Console.WriteLine("Baustatik läuft. Enter beendet sie.");
 Console.ReadLine();
