@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 
@@ -99,7 +100,7 @@ namespace BaustatikUpdater
         {
             try
             {
-                return X509Certificate.CreateFromSignedFile(filePath).Subject.Contains("Northwind Engineering Tools");
+                return X509Certificate.CreateFromSignedFile(filePath).Subject.Contains("Northwind Engineering Tools") && HasValidSignature(filePath);
             }
             catch (Exception ex)
             {
@@ -121,7 +122,7 @@ namespace BaustatikUpdater
                     }
                 };
                 var cert2 = new X509Certificate2(certificate);
-                return chain.Build(cert2);
+                return chain.Build(cert2) && HasValidSignature(filePath);
             }
             catch (Exception ex)
             {
@@ -129,6 +130,49 @@ namespace BaustatikUpdater
             }
 
             return false;
+        }
+
+        // Verifies the file's Authenticode signature over its content (WINTRUST_ACTION_GENERIC_VERIFY_V2); an expired certificate passes as in IsSigned.
+        private static bool HasValidSignature(string filePath)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+            var pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2 /* WTD_UI_NONE */, dwUnionChoice = 1 /* WTD_CHOICE_FILE */, pFile = pFile };
+                var result = WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data);
+                return result == 0 || result == unchecked((int)0x800B0101) /* CERT_E_EXPIRED */;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile, pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData, pSIPClientData;
+            public int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData, pwszURLReference;
+            public int dwProvFlags, dwUIContext;
+            public IntPtr pSignatureSettings;
         }
 
         public static bool TryGetBaustatikMinorVersion(string baustatikExePath, out int result)

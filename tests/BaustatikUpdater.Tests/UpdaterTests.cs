@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace BaustatikUpdater.Tests;
@@ -67,6 +69,14 @@ public sealed class UpdaterTests : IDisposable
         Assert.Contains("Herunterladen des Updates fehlgeschlagen.", output);
         Assert.DoesNotContain("[J]a oder N[ein]", output);
         Assert.Empty(Directory.GetFiles(Updates));
+
+        // The publisher's name in a certificate without a signature over the file is no signature.
+        using var key = RSA.Create();
+        var publisher = new CertificateRequest("CN=Northwind Engineering Tools", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        Release("setup-8.zip", ("setup.exe", publisher.ExportCertificatePem()));
+        Assert.DoesNotContain("[J]a oder N[ein]", Run().Output);
+        Assert.Empty(Directory.GetFiles(Updates));
     }
 
     [Fact]
@@ -116,6 +126,13 @@ public sealed class UpdaterTests : IDisposable
         Assert.Matches("\"Application\":\"BaustatikUpdater\".*is not signed", File.ReadAllText(Path.Combine(Releases, "reports.log")));
         Assert.Equal("bin/config.txt=alt;keep.txt=bleibt", RuntimeFiles());
         Assert.Single(Directory.GetDirectories(root), d => d.StartsWith(Runtime));
+
+        // Nor is a trusted certificate without a signature over the file.
+        using var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadOnly);
+        Release("delta-6-8.zip", ("lib.dll", store.Certificates[0].ExportCertificatePem()));
+        Assert.Contains("Installieren des Deltas fehlgeschlagen.", Run().Output);
+        Assert.Equal("bin/config.txt=alt;keep.txt=bleibt", RuntimeFiles());
     }
 
     [Fact]
