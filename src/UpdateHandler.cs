@@ -324,12 +324,12 @@ namespace BaustatikUpdater
                 MachineGuid = FileHelper.GetMachineGuid()
             }), Encoding.UTF8, "application/json");
 
-            var request2 = UpdaterHttpClient.TheClient.PostAsync(
+            var response = UpdaterHttpClient.TheClient.PostAsync(
                 $"{UpdaterHttpClient.Host}/auth-api/telemetry/current-version-info-2026", content).Result;
 
-            if (request2.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode)
             {
-                var resultContent = request2.Content.ReadAsStringAsync().Result;
+                var resultContent = response.Content.ReadAsStringAsync().Result;
                 var values = resultContent.Split(',');
                 if (values.Length == 4)
                 {
