@@ -16,7 +16,7 @@ namespace BaustatikUpdater
                 AvailableVersion = -1;
                 IsSetupExe = false;
                 DownloadUrl = null;
-                DownloadUrl = null;
+                DownloadFilename = null;
             }
 
             public DownloadInfo(int availableVersion, bool isSetupExe, string? downloadUrl, string? downloadFilename)
