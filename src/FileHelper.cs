@@ -121,8 +121,7 @@ namespace BaustatikUpdater
                         VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid
                     }
                 };
-                var cert2 = new X509Certificate2(certificate);
-                return chain.Build(cert2) && HasValidSignature(filePath);
+                return chain.Build(new X509Certificate2(certificate)) && HasValidSignature(filePath);
             }
             catch (Exception ex)
             {
